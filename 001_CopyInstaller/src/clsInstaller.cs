@@ -61,9 +61,9 @@ namespace CopyInstaller
                 
 
                 WriteToLog("WSSRoot " + sWSSRoot);
-                // The path is quoted because the server's install location usually contains
-                // spaces.
-                string sStStAdm = "\"" + sWSSRoot + @"bin\stsadm.exe" + "\"";
+                // The path is not quoted: ProcessStartInfo.FileName takes a path with spaces
+                // (the server's usual install location) whole.
+                string sStStAdm = sWSSRoot + @"bin\stsadm.exe";
                 WriteToLog("StsAdd " + sStStAdm);
                 string sCurrentLocation = System.Reflection.Assembly.GetExecutingAssembly().Location;
                 // The path is cut after the last backslash, e.g. "C:\setup\CopyInstaller.exe"
@@ -79,7 +79,7 @@ namespace CopyInstaller
                 if (sAction == "INSTALL")
                 {
                     //Adding solution
-                    string sArgs = "-o addsolution -filename \"" + sCurrentLocation + @"CopyPackage.wsp";
+                    string sArgs = "-o addsolution -filename \"" + sCurrentLocation + @"CopyPackage.wsp" + "\"";
                     ExecuteCommand(sStStAdm, sArgs, true);
                     //deploying solution
                     sArgs = "-o deploysolution -immediate -allowgacdeployment -allcontenturls -name \"CopyPackage.wsp\"";

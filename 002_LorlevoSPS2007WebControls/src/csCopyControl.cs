@@ -575,6 +575,9 @@ namespace Lorlevo.SPS2007.WebControls
             string normalized = url.Replace('\\', '/');
             if (normalized.StartsWith("//"))
                 return false;
+            // a server-relative path (Mono would take it for an absolute file URI)
+            if (normalized.StartsWith("/"))
+                return true;
             Uri absolute;
             return !Uri.TryCreate(normalized, UriKind.Absolute, out absolute);
         }
