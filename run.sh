@@ -10,7 +10,7 @@ test)
 install|uninstall)
     # the installer's folder; c: stands for drive C:, registry/ for HKLM, with SharePoint's root in it
     cd "$top/001_CopyInstaller/bin" && mkdir -p c:
-    export MONO_REGISTRY_PATH=${MONO_REGISTRY_PATH:-$PWD/registry}
+    export MONO_REGISTRY_PATH=$PWD/registry
     key="$MONO_REGISTRY_PATH/LocalMachine/software/microsoft/shared tools/web server extensions/12.0"
     mkdir -p "$key"
     printf '<values>\n<value name="Location"\ntype="string">%s/</value>\n</values>\n' "$top/stubs/12" > "$key/values.xml"
