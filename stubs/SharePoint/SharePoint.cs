@@ -69,7 +69,12 @@ namespace Microsoft.SharePoint
             Folder = site.Root + serverRelativeUrl;
         }
 
-        public bool Exists { get { return File.Exists(Path.Combine(Folder, ".web")); } }
+        public bool Exists { get { return IsWeb(Folder); } }
+
+        internal static bool IsWeb(string folder)
+        {
+            return File.Exists(Path.Combine(folder, ".web"));
+        }
 
         public uint Language { get { return uint.Parse(File.ReadAllText(Path.Combine(Folder, ".web")).Trim()); } }
 
@@ -213,7 +218,7 @@ namespace Microsoft.SharePoint.WebControls
             {
                 Nodes nodes = new Nodes();
                 foreach (string child in Folders())
-                    nodes.Add(new Node(child, url.TrimEnd('/') + "/" + Path.GetFileName(child), File.Exists(Path.Combine(child, ".web"))));
+                    nodes.Add(new Node(child, url.TrimEnd('/') + "/" + Path.GetFileName(child), SPWeb.IsWeb(child)));
                 return nodes;
             }
 
