@@ -246,7 +246,7 @@ namespace Tests
         public void ASiteOrAMissingDocumentIsRefused()
         {
             Assert.Contains("Please, select document library", Host.Text(Host.Ok(Host.Query("/Shared Documents/Report.txt", "copy"), "/hebrew")));
-            Assert.Contains("You have not enough permissions to perform this operation", Host.Text(Host.Ok(Host.Query("/Shared Documents/Gone.txt", "copy"), "/Archive")));
+            Assert.Contains("Could not find file", Host.Text(Host.Ok(Host.Query("/Shared Documents/Gone.txt", "copy"), "/Archive")));
         }
 
         [Fact]

@@ -21,13 +21,14 @@ namespace CopyInstaller
         private void ExecuteCommand(string sCommand, string sArgs, bool waitForExit)
         {
             WriteToLog("ExecuteCommand: " + sCommand + "; " + sArgs);
-            System.Diagnostics.Process proc = new System.Diagnostics.Process();
-            proc.StartInfo.FileName = sCommand;
-            proc.StartInfo.Arguments = sArgs;
-            proc.Start();
-            if (waitForExit)
-                proc.WaitForExit();
-            
+            using (System.Diagnostics.Process proc = new System.Diagnostics.Process())
+            {
+                proc.StartInfo.FileName = sCommand;
+                proc.StartInfo.Arguments = sArgs;
+                proc.Start();
+                if (waitForExit)
+                    proc.WaitForExit();
+            }
         }
 
         private void Exec()

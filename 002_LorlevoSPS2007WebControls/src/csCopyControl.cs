@@ -82,7 +82,7 @@ namespace Lorlevo.SPS2007.WebControls
 
             }
 
-            currentSite.Dispose();
+            currentWeb.Dispose();
 
         }
 
@@ -434,6 +434,8 @@ namespace Lorlevo.SPS2007.WebControls
         private string CopyDocument(string sourceURL, string destURL, bool bCut)
         {
             SPSite currentSite = SPContext.Current.Site;
+            SPWeb destWeb = null;
+            SPWeb srcWeb = null;
 
             try
             {
@@ -444,13 +446,13 @@ namespace Lorlevo.SPS2007.WebControls
                 // cut(Delete through end of destURL) - till we find existing web
                 // getcount cuttings
                 int nCount = 1;
-                SPWeb destWeb;
                 while (true)
                 {
                     destWeb = currentSite.OpenWeb(destLocation);
                     // no such web
                     if (!destWeb.Exists)
                     {
+                        destWeb.Dispose();
                         // prepare next try
                         destLocation = destLocation.Substring(0, destLocation.LastIndexOf("/"));
                         nCount++;
@@ -475,7 +477,6 @@ namespace Lorlevo.SPS2007.WebControls
 
                 // calculate source location 
                 destLocation = sourceURL;
-                SPWeb srcWeb;
                 while (true)
                 {
                     srcWeb = currentSite.OpenWeb(destLocation);
@@ -483,6 +484,7 @@ namespace Lorlevo.SPS2007.WebControls
                     // no such web
                     if (!srcWeb.Exists)
                     {
+                        srcWeb.Dispose();
                         // prepare next try
                         destLocation = destLocation.Substring(0, destLocation.LastIndexOf("/"));
 
@@ -525,14 +527,21 @@ namespace Lorlevo.SPS2007.WebControls
 
 
             }
-            catch (Exception)
+            catch (UnauthorizedAccessException)
             {
 
                 return GetLiteral("ERR_RIGHTS");
             }
+            catch (Exception ex)
+            {
+                return ex.Message;
+            }
             finally
             {
-                currentSite.Dispose();
+                if (destWeb != null)
+                    destWeb.Dispose();
+                if (srcWeb != null)
+                    srcWeb.Dispose();
             }
 
             return "OK";

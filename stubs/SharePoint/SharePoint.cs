@@ -20,15 +20,20 @@ namespace Microsoft.SharePoint
         public SPSite Site { get; private set; }
         public SPWeb Web { get; private set; }
 
-        // the site is the request's scheme, host and port; the web stands before /_layouts/ in its path
+        // one per request: the site is the request's scheme, host and port; the web stands before /_layouts/
+        // in its path. The host owns both, so a disposed site is no use to the rest of the request.
         public static SPContext Current
         {
             get
             {
                 HttpRequest request = HttpContext.Current.Request;
-                SPContext context = new SPContext();
+                SPContext context = (SPContext)HttpContext.Current.Items[typeof(SPContext)];
+                if (context != null)
+                    return context;
+                context = new SPContext();
                 context.Site = new SPSite(request.Url.GetLeftPart(UriPartial.Authority));
                 context.Web = context.Site.OpenWeb(request.RawUrl.Substring(0, Math.Max(request.RawUrl.IndexOf("/_layouts/"), 0)));
+                HttpContext.Current.Items[typeof(SPContext)] = context;
                 return context;
             }
         }
@@ -45,18 +50,23 @@ namespace Microsoft.SharePoint
 
         public string Url { get; private set; }
 
+        private bool disposed;
+
         // a server-relative or site-relative URL; the site is the server's root
         public SPWeb OpenWeb(string url)
         {
+            if (disposed)
+                throw new ObjectDisposedException("SPSite");
             return new SPWeb(this, ("/" + url.Trim('/')).TrimEnd('/'));
         }
 
         public void Dispose()
         {
+            disposed = true;
         }
     }
 
-    public class SPWeb
+    public class SPWeb : IDisposable
     {
         internal readonly SPSite Site;
         internal readonly string ServerRelativeUrl;
@@ -86,6 +96,10 @@ namespace Microsoft.SharePoint
         public SPFile GetFile(string url)
         {
             return new SPFile(Path.Combine(Folder, url));
+        }
+
+        public void Dispose()
+        {
         }
     }
 
