@@ -9,7 +9,7 @@ test)
     mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" "$top/tests/bin/Tests.dll" ;;
 install|uninstall)
     # the installer's folder; c: stands for drive C:, registry/ for HKLM, with SharePoint's root in it
-    cd "$top/001_CopyInstaller/bin" && mkdir -p c:
+    cd "$top/CopyInstaller/bin" && mkdir -p c:
     export MONO_REGISTRY_PATH=$PWD/registry
     key="$MONO_REGISTRY_PATH/LocalMachine/software/microsoft/shared tools/web server extensions/12.0"
     mkdir -p "$key"
@@ -20,8 +20,8 @@ serve)
     # the web application: the page under /_layouts/ of each web, a copy of the sample content, the DLLs
     port=${2:-8080} site=${SITE:-$(mktemp -d)}
     cp -r "$top/stubs/site/." "$site/" && mkdir -p "$site/_layouts" "$site/bin" "$site/tmp"
-    cp "$top/002_LorlevoSPS2007WebControls/LAYOUTS/CopyDocument.aspx" "$site/_layouts/"
-    cp "$top"/002_LorlevoSPS2007WebControls/bin/*.dll "$site/bin/"
+    cp "$top/Lorlevo.SPS2007.WebControls/LAYOUTS/CopyDocument.aspx" "$site/_layouts/"
+    cp "$top"/Lorlevo.SPS2007.WebControls/bin/*.dll "$site/bin/"
     cat > "$site/nginx.conf" <<EOF
 daemon off; pid $site/nginx.pid; error_log $site/error.log;
 events {}

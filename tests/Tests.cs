@@ -14,7 +14,7 @@ namespace Tests
     public static class Repo
     {
         public static readonly string Top = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../"));
-        public static readonly string Bin = Top + "001_CopyInstaller/bin/";
+        public static readonly string Bin = Top + "CopyInstaller/bin/";
         public const string Marker = "/syscpio.tsp";
 
         // CopyInstaller.exe run in dir, with HKLM in registry; what it printed on stderr
