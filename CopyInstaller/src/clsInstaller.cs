@@ -64,8 +64,8 @@ namespace CopyInstaller
                 WriteToLog("WSSRoot " + sWSSRoot);
                 // The path is not quoted: ProcessStartInfo.FileName takes a path with spaces
                 // (the server's usual install location) whole.
-                string sStStAdm = sWSSRoot + @"bin\stsadm.exe";
-                WriteToLog("StsAdd " + sStStAdm);
+                string sStsAdm = sWSSRoot + @"bin\stsadm.exe";
+                WriteToLog("StsAdd " + sStsAdm);
                 string sCurrentLocation = System.Reflection.Assembly.GetExecutingAssembly().Location;
                 // The path is cut after the last backslash, e.g. "C:\setup\CopyInstaller.exe"
                 // becomes "C:\setup\", so the package is looked up beside the executable.
@@ -81,14 +81,14 @@ namespace CopyInstaller
                 {
                     //Adding solution
                     string sArgs = "-o addsolution -filename \"" + sCurrentLocation + @"CopyPackage.wsp" + "\"";
-                    ExecuteCommand(sStStAdm, sArgs, true);
+                    ExecuteCommand(sStsAdm, sArgs, true);
                     //deploying solution
                     sArgs = "-o deploysolution -immediate -allowgacdeployment -allcontenturls -name \"CopyPackage.wsp\"";
-                    ExecuteCommand(sStStAdm, sArgs, true);
+                    ExecuteCommand(sStsAdm, sArgs, true);
                     // execadmsvcjobs runs the pending administrative timer jobs so the deployment
                     // completes before the installer exits.
                     sArgs = "-o execadmsvcjobs";
-                    ExecuteCommand(sStStAdm, sArgs, true);
+                    ExecuteCommand(sStsAdm, sArgs, true);
                     //activating trial license
                     string sFile = System.Environment.SystemDirectory + @"\" + "syscpio.tsp";
                     // The marker is only created when absent, so rerunning install leaves an
@@ -108,14 +108,14 @@ namespace CopyInstaller
                 {
                     //retract solution
                     string sArgs = "-o retractsolution -name CopyPackage.wsp -immediate -allcontenturls";
-                    ExecuteCommand(sStStAdm, sArgs, true);
+                    ExecuteCommand(sStsAdm, sArgs, true);
                     // The retraction jobs have to finish here, because deletesolution below acts
                     // on a package that is no longer deployed.
                     sArgs = "-o execadmsvcjobs";
-                    ExecuteCommand(sStStAdm, sArgs, true);
+                    ExecuteCommand(sStsAdm, sArgs, true);
                     //delete solution
                     sArgs = "-o deletesolution -name CopyPackage.wsp -override";
-                    ExecuteCommand(sStStAdm, sArgs, true);
+                    ExecuteCommand(sStsAdm, sArgs, true);
 
                 }
             }
