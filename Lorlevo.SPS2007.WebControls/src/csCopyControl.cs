@@ -50,9 +50,7 @@ namespace Lorlevo.SPS2007.WebControls
 
             literals = new StringDictionary();
 
-            uint lg = currentWeb.Language;
-
-            if (lg==1037) //hebrew
+            if (currentWeb.Language == 1037) //hebrew
             {
                 literals.Add("OK", "אישור");
                 literals.Add("CANCEL", "ביטול");
