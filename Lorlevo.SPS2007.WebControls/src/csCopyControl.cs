@@ -438,7 +438,7 @@ namespace Lorlevo.SPS2007.WebControls
             try
             {
                 // original destination url
-                string destLocation = destURL;
+                string webLocation = destURL;
 
                 // find site & folder at destination url
                 // cut(Delete through end of destURL) - till we find existing web
@@ -446,13 +446,13 @@ namespace Lorlevo.SPS2007.WebControls
                 int nCount = 1;
                 while (true)
                 {
-                    destWeb = currentSite.OpenWeb(destLocation);
+                    destWeb = currentSite.OpenWeb(webLocation);
                     // no such web
                     if (!destWeb.Exists)
                     {
                         destWeb.Dispose();
                         // prepare next try
-                        destLocation = destLocation.Substring(0, destLocation.LastIndexOf("/"));
+                        webLocation = webLocation.Substring(0, webLocation.LastIndexOf("/"));
                         nCount++;
                     }
                     else
@@ -474,17 +474,17 @@ namespace Lorlevo.SPS2007.WebControls
                 }
 
                 // calculate source location 
-                destLocation = sourceURL;
+                webLocation = sourceURL;
                 while (true)
                 {
-                    srcWeb = currentSite.OpenWeb(destLocation);
+                    srcWeb = currentSite.OpenWeb(webLocation);
 
                     // no such web
                     if (!srcWeb.Exists)
                     {
                         srcWeb.Dispose();
                         // prepare next try
-                        destLocation = destLocation.Substring(0, destLocation.LastIndexOf("/"));
+                        webLocation = webLocation.Substring(0, webLocation.LastIndexOf("/"));
 
                     }
                     else
@@ -497,10 +497,10 @@ namespace Lorlevo.SPS2007.WebControls
 
                 // calculate the folder at source location (files can only be copied from files)
                 string srcFolder = "";
-                if (destLocation != "")
+                if (webLocation != "")
                 {
-                    destLocation = srcWeb.Url.Substring(currentSite.Url.Length + 1);
-                    srcFolder = sourceURL.Substring(destLocation.Length + 2);
+                    webLocation = srcWeb.Url.Substring(currentSite.Url.Length + 1);
+                    srcFolder = sourceURL.Substring(webLocation.Length + 2);
                 }
                 else
                     srcFolder = sourceURL.Substring(1);
